@@ -16,7 +16,7 @@ namespace SELVEZA.CredentialProvider
     {
         #region fields
 
-        protected readonly SELVEZAProvider provider;
+        protected readonly SELVEZACredentialProvider provider;
 
         protected readonly SELVEZACredentialView view;
 
@@ -28,7 +28,7 @@ namespace SELVEZA.CredentialProvider
 
         #region constructor
 
-        public SELVEZACredential(SELVEZAProvider provider, SELVEZACredentialView view)
+        public SELVEZACredential(SELVEZACredentialProvider provider, SELVEZACredentialView view)
         {
             this.provider = provider;
             this.view = view;
@@ -234,7 +234,7 @@ namespace SELVEZA.CredentialProvider
                     if (this.view.UsageScenario == _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_UNLOCK_WORKSTATION)
                     {
                         var logon = Marshal.PtrToStructure<LsaLogonUser.KerbInteractiveUnlockLogon>(pAddr);
-                        logon.LogonInfo.MessageType = LsaLogonUser.KERB_LOGON_SUBMIT_TYPE.KerbWorkstationUnlockLogon;
+                        logon.LogonInfo.LogonType = LsaLogonUser.KERB_LOGON_SUBMIT_TYPE.KerbWorkstationUnlockLogon;
                         Marshal.StructureToPtr<LsaLogonUser.KerbInteractiveUnlockLogon>(logon, pAddr, false);
                     }
 

@@ -191,6 +191,8 @@ namespace SELVEZA.CredentialProvider
                     if (files.Length > 0)
                     {
                         Logger.Write($"Server loop has ended. Cancel request was made by user based on file found: " + string.Join(",", files).ToString() + ".");
+                        this.isWaiting = false;
+                        return;
                     }
 
                     // Creating Access Control list so Credential Provider can access the pipe from the system session

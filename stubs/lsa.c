@@ -37,11 +37,10 @@ static void put(uint8_t *base, size_t *end, UNICODE_STRING *us, const WCHAR *s, 
 /* Packs "DOMAIN\user" and the password into a KERB_INTERACTIVE_UNLOCK_LOGON with the strings after it. */
 int CredPackAuthenticationBuffer(int flags, const WCHAR *userName, const WCHAR *password, uint8_t *packed, int *size)
 {
-    size_t name = wlen(userName), pwd = wlen(password), slash = 0;
-    while (slash < name && userName[slash] != '\\') slash++;
-    if (slash == name) slash = 0; /* no domain */
-    const WCHAR *user = slash ? userName + slash + 1 : userName;
-    size_t domain = slash, userLen = name - (slash ? slash + 1 : 0);
+    size_t name = wlen(userName), pwd = wlen(password), start = name;
+    while (start > 0 && userName[start - 1] != '\\') start--; /* the user name follows the backslash, if any */
+    const WCHAR *user = userName + start;
+    size_t domain = start ? start - 1 : 0, userLen = name - start;
     size_t needed = sizeof(KERB_INTERACTIVE_UNLOCK_LOGON) + (domain + userLen + pwd) * sizeof(WCHAR);
     (void)flags;
     if (packed == NULL || (size_t)*size < needed) {

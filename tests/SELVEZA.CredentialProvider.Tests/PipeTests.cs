@@ -35,8 +35,23 @@ namespace SELVEZA.CredentialProvider.Tests
         }
 
         [Fact]
-        public void StopPipeFileEndsTheServerLoop()
+        public void ServerLoopGoesOnToThePipeWithoutTheFolderAndEndsOnAStopPipeFile()
         {
+            var log = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(TextWriter.Synchronized(log));
+            try
+            {
+                new NamedPipeServer().Start();
+                for (int i = 0; i < 50 && !log.ToString().Contains("C:NamedPipeServer.ServerLoop"); i++) Thread.Sleep(100);
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            Assert.Contains("C:NamedPipeServer.ServerLoop", log.ToString());
+            Assert.DoesNotContain("DirectoryNotFoundException", log.ToString());
+
             var folder = Directory.CreateDirectory("c:/selveza/credential-provider/");
             File.WriteAllText(Path.Combine(folder.FullName, "stoppipe"), "");
             try

@@ -187,7 +187,7 @@ namespace SELVEZA.CredentialProvider
                 try
                 {
                     // show files c:/selveza/credential-provider/ that starts with 'stoppipe'
-                    var files = Directory.GetFiles("c:/selveza/credential-provider/").Where(f => Path.GetFileName(f).StartsWith("stoppipe", StringComparison.InvariantCultureIgnoreCase)).ToArray();
+                    var files = !Directory.Exists("c:/selveza/credential-provider/") ? new string[0] : Directory.GetFiles("c:/selveza/credential-provider/").Where(f => Path.GetFileName(f).StartsWith("stoppipe", StringComparison.InvariantCultureIgnoreCase)).ToArray();
                     if (files.Length > 0)
                     {
                         Logger.Write($"Server loop has ended. Cancel request was made by user based on file found: " + string.Join(",", files).ToString() + ".");

@@ -196,7 +196,7 @@ namespace SELVEZA.CredentialProvider
                     }
 
                     // Creating Access Control list so Credential Provider can access the pipe from the system session
-                    PipeAccessRule rule = new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), PipeAccessRights.FullControl, AccessControlType.Allow);
+                    PipeAccessRule rule = new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow);
                     PipeSecurity ps = new PipeSecurity();
                     ps.AddAccessRule(rule);
 

@@ -199,6 +199,7 @@ namespace SELVEZA.CredentialProvider
         {
             Logger.Write($"enter, {this.provider != null}, {this.provider?.credential?.Domain}, {this.provider?.credential?.UserName}");
 
+            IntPtr pDus = IntPtr.Zero, pPwd = IntPtr.Zero;
             try
             {
                 if (this.provider?.credential == null)
@@ -210,8 +211,8 @@ namespace SELVEZA.CredentialProvider
                 using (SecureString dus = $"{this.provider.credential.Domain}\\{this.provider.credential.UserName}".ToSecureString())
                 using (SecureString pwd = this.provider.credential.Password.ToSecureString())
                 {
-                    IntPtr pDus = Marshal.SecureStringToCoTaskMemUnicode(dus);
-                    IntPtr pPwd = Marshal.SecureStringToCoTaskMemUnicode(pwd);
+                    pDus = Marshal.SecureStringToCoTaskMemUnicode(dus);
+                    pPwd = Marshal.SecureStringToCoTaskMemUnicode(pwd);
 
                     // allocate memory for 1024
                     int cbSize = 1024;
@@ -270,6 +271,8 @@ namespace SELVEZA.CredentialProvider
             }
             finally
             {
+                if (pDus != IntPtr.Zero) Marshal.ZeroFreeCoTaskMemUnicode(pDus);
+                if (pPwd != IntPtr.Zero) Marshal.ZeroFreeCoTaskMemUnicode(pPwd);
                 if(this.provider!=null)
                 {
                     this.provider.credential=null;

@@ -37,20 +37,23 @@ namespace SELVEZA.CredentialProvider.Tests
         [Fact]
         public void ServerLoopGoesOnToThePipeWithoutTheFolderAndEndsOnAStopPipeFile()
         {
+            // Read under the synchronized writer's lock, as the loop's thread writes to it.
             var log = new StringWriter();
+            var writer = TextWriter.Synchronized(log);
+            Func<string> logged = () => { lock (writer) return log.ToString(); };
             var console = Console.Out;
-            Console.SetOut(TextWriter.Synchronized(log));
+            Console.SetOut(writer);
             try
             {
                 new NamedPipeServer().Start();
-                for (int i = 0; i < 50 && !log.ToString().Contains("C:NamedPipeServer.ServerLoop"); i++) Thread.Sleep(100);
+                for (int i = 0; i < 50 && !logged().Contains("C:NamedPipeServer.ServerLoop"); i++) Thread.Sleep(100);
             }
             finally
             {
                 Console.SetOut(console);
             }
-            Assert.Contains("C:NamedPipeServer.ServerLoop", log.ToString());
-            Assert.DoesNotContain("DirectoryNotFoundException", log.ToString());
+            Assert.Contains("C:NamedPipeServer.ServerLoop", logged());
+            Assert.DoesNotContain("DirectoryNotFoundException", logged());
 
             var folder = Directory.CreateDirectory("c:/selveza/credential-provider/");
             File.WriteAllText(Path.Combine(folder.FullName, "stoppipe"), "");

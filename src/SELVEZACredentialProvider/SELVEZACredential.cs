@@ -10,8 +10,8 @@ namespace SELVEZA.CredentialProvider
 {
     [ComVisible(true)]
     [ClassInterface(ClassInterfaceType.None)]
-    [Guid("25D1B19F-C987-4F5D-8309-B319AE956F51")]
-    [ProgId("SELVEZACredentialProvider.ServiceCredential")]
+    [Guid(SELVEZACredentialProvider.CREDENTIAL_PROVIDER_CREDENTIAL_UID)]
+    [ProgId(SELVEZACredentialProvider.CREDENTIAL_PROVIDER_CREDENTIAL_NAME)]
     public class SELVEZACredential : ICredentialProviderCredential
     {
         #region fields
@@ -220,7 +220,7 @@ namespace SELVEZA.CredentialProvider
                     if (!LsaLogonUser.CredPackAuthenticationBuffer(1, pDus, pPwd, pAddr, ref cbSize))
                     {
                         int err = Marshal.GetLastWin32Error();
-                        if (err != 122) throw new Win32Exception(err); // ERROR_INSUFFICIENT_BUFFER
+                        if (err != (int)LsaLogonUser.LsaErrorCodes.ERROR_INSUFFICIENT_BUFFER) throw new Win32Exception(err);
 
                         // Allocate memory as need-to
                         pAddr = Marshal.ReAllocCoTaskMem(pAddr, cbSize);
@@ -250,7 +250,7 @@ namespace SELVEZA.CredentialProvider
 
                 // Set Flag
                 pcpgsr = _CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE.CPGSR_RETURN_CREDENTIAL_FINISHED;
-                pcpcs.clsidCredentialProvider = Guid.Parse("25d1b19f-c987-4f5d-8309-b319ae956f51");
+                pcpcs.clsidCredentialProvider = Guid.Parse(SELVEZACredentialProvider.CREDENTIAL_PROVIDER_CREDENTIAL_UID);
                 pcpcs.ulAuthenticationPackage = pulAuthPkg;
 
                 ppszOptionalStatusText = string.Empty;

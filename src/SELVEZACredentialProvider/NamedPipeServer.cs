@@ -190,7 +190,7 @@ namespace SELVEZA.CredentialProvider
                     var files = !Directory.Exists("c:/selveza/credential-provider/") ? new string[0] : Directory.GetFiles("c:/selveza/credential-provider/").Where(f => Path.GetFileName(f).StartsWith("stoppipe", StringComparison.InvariantCultureIgnoreCase)).ToArray();
                     if (files.Length > 0)
                     {
-                        Logger.Write($"Server loop has ended. Cancel request was made by user based on file found: " + string.Join(",", files).ToString() + ".");
+                        Logger.Write($"Server loop has ended. Cancel request was made by user based on file found: " + string.Join(",", files) + ".");
                         this.isWaiting = false;
                         return;
                     }

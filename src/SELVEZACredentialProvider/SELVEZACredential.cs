@@ -130,7 +130,7 @@ namespace SELVEZA.CredentialProvider
             {
                 try
                 {
-                    this.bitmap = (Bitmap)Resources.ResourceManager.GetObject("selveza16");
+                    this.bitmap = Resources.selveza16;
                 }
                 catch (Exception err)
                 {
@@ -299,8 +299,7 @@ namespace SELVEZA.CredentialProvider
             // return optional text if error
             if (ntsStatus != 0)
             {
-                var err = new Win32Exception((int)LsaLogonUser.LsaNtStatusToWinError((uint)ntsStatus)).Message;
-                ppszOptionalStatusText = err;
+                ppszOptionalStatusText = new Win32Exception(LsaLogonUser.LsaNtStatusToWinError((uint)ntsStatus)).Message;
                 pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_ERROR;
             }
 

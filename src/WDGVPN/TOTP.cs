@@ -19,16 +19,14 @@ namespace Totp
 
         private static string ComputeCode(string secret, long counter, int digits)
         {
-            string result = string.Empty;
             byte[] counterBytes = BitConverter.GetBytes(counter);
             if (BitConverter.IsLittleEndian) Array.Reverse(counterBytes);
             using (HMACSHA1 hmac = new HMACSHA1(Encoding.ASCII.GetBytes(secret), true))
             {
                 byte[] hash = hmac.ComputeHash(counterBytes);
                 int offset = hash[hash.Length - 1] & 0xf;
-                result = (((hash[offset] & 0x7f) << 24 | hash[offset + 1] << 16 | hash[offset + 2] << 8 | hash[offset + 3]) % (int)Math.Pow(10, digits)).ToString(new string('0', digits));
+                return (((hash[offset] & 0x7f) << 24 | hash[offset + 1] << 16 | hash[offset + 2] << 8 | hash[offset + 3]) % (int)Math.Pow(10, digits)).ToString(new string('0', digits));
             }
-            return result;
         }
 
         private static readonly DateTime UnixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);

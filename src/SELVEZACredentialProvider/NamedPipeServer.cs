@@ -26,7 +26,7 @@ namespace SELVEZA.CredentialProvider
 
         private IncomingCredentialHandler onCallToProvider;
 
-        private CancellationTokenSource pipeCancellationToken;
+        private CancellationTokenSource pipeCancellation;
 
         private bool isWaiting;
 
@@ -66,10 +66,10 @@ namespace SELVEZA.CredentialProvider
 
             Logger.Write($"Creating server");
 
-            this.pipeCancellationToken = new CancellationTokenSource();
+            this.pipeCancellation = new CancellationTokenSource();
             this.isWaiting = true;
 
-            Task.Factory.StartNew(ServerLoop, this.pipeCancellationToken.Token);
+            Task.Factory.StartNew(ServerLoop, this.pipeCancellation.Token);
         }
 
         /// <summary>
@@ -78,7 +78,7 @@ namespace SELVEZA.CredentialProvider
         public void Stop()
         {
             Logger.Write(null);
-            this.pipeCancellationToken?.Cancel();
+            this.pipeCancellation?.Cancel();
         }
 
         private void OpenStream(NamedPipeServerStream owner)
@@ -208,7 +208,7 @@ namespace SELVEZA.CredentialProvider
                         pipeServer.BeginWaitForConnection(asyncResult =>
                         {
                             // pipeCancellation was called
-                            if (!this.pipeCancellationToken.IsCancellationRequested)
+                            if (!this.pipeCancellation.IsCancellationRequested)
                             {
                                 pipeServer.EndWaitForConnection(asyncResult);
                                 waitPipeEvent.Set();
@@ -217,7 +217,7 @@ namespace SELVEZA.CredentialProvider
                             }
                         }, null);
 
-                        int i = WaitHandle.WaitAny(new[] { waitPipeEvent, this.pipeCancellationToken.Token.WaitHandle });
+                        int i = WaitHandle.WaitAny(new[] { waitPipeEvent, this.pipeCancellation.Token.WaitHandle });
                         if (i == 1)
                         {
                             Logger.Write($"Server loop has ended. Cancel request was made in pipe.");

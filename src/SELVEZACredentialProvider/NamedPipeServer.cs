@@ -81,7 +81,7 @@ namespace SELVEZA.CredentialProvider
             this.pipeCancellation?.Cancel();
         }
 
-        private void OpenStream(NamedPipeServerStream owner)
+        private void OpenStream(NamedPipeServerStream pipeServer)
         {
             string result = string.Empty;
             try
@@ -90,7 +90,7 @@ namespace SELVEZA.CredentialProvider
                 onConnected?.Invoke(this, EventArgs.Empty);
 
                 // Read client data
-                var encrypted = ReadClientData(owner);
+                var encrypted = ReadClientData(pipeServer);
                 var base64 = RsaDecrypt(encrypted);
                 var credential = Decode(base64);
 
@@ -108,24 +108,24 @@ namespace SELVEZA.CredentialProvider
                 Logger.Write($"write: "+ result);
 
                 var bytes = Encoding.UTF8.GetBytes(result);
-                owner.Write(bytes, 0, bytes.Length);
-                owner.Flush();
+                pipeServer.Write(bytes, 0, bytes.Length);
+                pipeServer.Flush();
             }
         }
 
-        private string ReadClientData(NamedPipeServerStream owner)
+        private string ReadClientData(NamedPipeServerStream pipeServer)
         {
             string encrypted = string.Empty;
             var readBuffer = new byte[1024];
             int readdata = 0;
             do
             {
-                readdata = owner.Read(readBuffer, 0, readBuffer.Length);
+                readdata = pipeServer.Read(readBuffer, 0, readBuffer.Length);
                 if (readdata > 0)
                 {
                     encrypted += Encoding.UTF8.GetString(readBuffer, 0, readdata);
                 }
-            } while (!owner.IsMessageComplete && readdata > 0);
+            } while (!pipeServer.IsMessageComplete && readdata > 0);
 
             return encrypted;
         }
